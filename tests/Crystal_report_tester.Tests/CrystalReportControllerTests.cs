@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
@@ -144,6 +145,16 @@ namespace Crystal_report_tester.Tests
             Assert.Equal("Could not find parameter with key: [Nope]", error.Message);
             CrystalReportController.SetParameters(report, parameters, false);
             Assert.Equal("C1", report.ParameterFields["Customer"].CurrentValue);
+        }
+
+        [Fact]
+        public void DummyCrystalForAssemblyLoad_IsShippedWherePreloadFindsAndLoadsIt()
+        {
+            Assert.True(File.Exists("DummyCrystalForAssemblyLoad.rpt"));
+            using (var report = new ReportDocument())
+            {
+                report.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DummyCrystalForAssemblyLoad.rpt"));
+            }
         }
     }
 }
